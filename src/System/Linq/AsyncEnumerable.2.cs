@@ -240,6 +240,20 @@ internal static partial class AsyncEnumerable
         source.Where((item, _, _) => new ValueTask<bool>(predicate(item)));
 
     /// <summary>
+    /// Core projection that the plain Select overload forwards to. The selector receives each
+    /// item, its zero-based position and the token.
+    /// </summary>
+    public static IAsyncEnumerable<TResult> Select<T, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, int, CancellationToken, ValueTask<TResult>> selector) =>
+        new ahq<T, TResult> { source = source, selector = selector }.EnumerateAsync();
+
+    public static IAsyncEnumerable<TResult> Select<T, TResult>(
+        this IAsyncEnumerable<T> source,
+        Func<T, TResult> selector) =>
+        source.Select((item, _, _) => new ValueTask<TResult>(selector(item)));
+
+    /// <summary>
     /// Pairs items by position and stops as soon as either stream ends. With three items in the
     /// first stream and two in the second, two results are produced.
     /// </summary>

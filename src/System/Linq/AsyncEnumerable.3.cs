@@ -8,31 +8,11 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Sources;
-using UltraYTDl.YouTubeExplode.Utils.Extensions;
 
 namespace System.Linq;
 
 internal static partial class AsyncEnumerable
 {
-    /// <summary>
-    /// Items that are not TResult, including null items, are dropped.
-    /// </summary>
-    public static IAsyncEnumerable<TResult> OfType<TResult>(this IAsyncEnumerable<object> source)
-    {
-        return Impl();
-
-        async IAsyncEnumerable<TResult> Impl([EnumeratorCancellation] CancellationToken cancellationToken = default)
-        {
-            await foreach (object item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
-            {
-                if (item is TResult result)
-                {
-                    yield return result;
-                }
-            }
-        }
-    }
-
     public static IAsyncEnumerable<T> Append<T>(this IAsyncEnumerable<T> source, T element)
     {
         return Impl();

@@ -13,37 +13,6 @@ namespace System.Linq;
 
 internal static partial class AsyncEnumerable
 {
-    public static IAsyncEnumerable<T[]> Chunk<T>(
-        this IAsyncEnumerable<T> source,
-        int size)
-    {
-        async IAsyncEnumerable<T[]> Iterator(
-            [EnumeratorCancellation] CancellationToken cancellationToken = default)
-        {
-            var buffer = new List<T>();
-
-            await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
-            {
-                buffer.Add(item);
-
-                if (buffer.Count >= size)
-                {
-                    // Copying before clearing keeps each yielded array apart from the reused
-                    // buffer; size 2 over five items yields [a,b], [c,d], then [e].
-                    var chunk = buffer.ToArray();
-                    buffer.Clear();
-                    yield return chunk;
-                }
-            }
-
-            // Emits the final partial batch; an empty source yields no arrays.
-            if (buffer.Count > 0)
-                yield return buffer.ToArray();
-        }
-
-        return Iterator();
-    }
-
     public static IAsyncEnumerable<T> Concat<T>(
         this IAsyncEnumerable<T> source,
         IAsyncEnumerable<T> second)

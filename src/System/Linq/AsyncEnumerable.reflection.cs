@@ -13,6 +13,9 @@ namespace System.Linq
     {
         private sealed partial class ahm<T>
         {
+            public T element;
+            public IAsyncEnumerable<T> source;
+
             internal async IAsyncEnumerable<T> eub([EnumeratorCancellation] CancellationToken cancellationToken = default)
             {
                 // This element is yielded without checking the token, so it still comes out even
@@ -52,6 +55,15 @@ namespace System.Linq
             /// Receives the item, its position and the cancellation token.
             /// </summary>
             public Func<T, int, CancellationToken, ValueTask<TResult>> selector;
+
+            internal async IAsyncEnumerable<TResult> EnumerateAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
+            {
+                var index = 0;
+                await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
+                {
+                    yield return await selector(item, index++, cancellationToken).ConfigureAwait(false);
+                }
+            }
         }
     }
 }

@@ -14,6 +14,11 @@ internal static partial class AsyncEnumerable
 {
     private sealed partial class ExceptByAwaitClosure<T, TKey>
     {
+        public IAsyncEnumerable<T> source;
+        public IAsyncEnumerable<TKey> second;
+        public Func<T, CancellationToken, ValueTask<TKey>> keySelector;
+        public IEqualityComparer<TKey> comparer;
+
         internal async IAsyncEnumerable<T> EnumerateAsync(
             [EnumeratorCancellation] CancellationToken cancellationToken = default
         )
