@@ -166,7 +166,8 @@ namespace YoutubeExplode
         public Func<string[], IDictionary<string, object>, object> extract_function_from_code(string[] argnames, string code, Tuple<int, Dictionary<string, object>> global_stack)
         {
 
-            LocalNameSpace local_vars = new LocalNameSpace(new IDictionary<string, object>[] { new Dictionary<string, object>() });
+            var global_vars = global_stack?.Item2 ?? new Dictionary<string, object>();
+            LocalNameSpace local_vars = new LocalNameSpace(new IDictionary<string, object>[] { global_vars });
             while (true)
             {
                 // The search ends at the first anonymous function that has an empty parameter
@@ -191,9 +192,10 @@ namespace YoutubeExplode
                 }
                 var _func = extract_function_from_code(obj_argnames.ToArray(), obj, global_stack);
                 var _name = _named_object(local_vars, _func);
+                code = code.Substring(0, obj_m_index) + _name + remaining;
             }
 
-            return build_function(argnames, code, global_stack);
+            return build_function(argnames, code, Tuple.Create(global_stack?.Item1 ?? 0, global_vars));
         }
 
 
@@ -295,7 +297,7 @@ namespace YoutubeExplode
 
             should_return = false;
             stmt = stmt.TrimStart();
-            var mvar = Regex.Match(stmt, @"var\s");
+            var mvar = Regex.Match(stmt, @"^var\s");
             string expr = "";
             if (mvar != null && !string.IsNullOrEmpty(mvar.Groups[0].Value))
             {
@@ -305,7 +307,7 @@ namespace YoutubeExplode
             else
             {
                 // A bare "return" leaves an empty expr, which evaluates to null.
-                var mret = Regex.Match(stmt, @"return(?:\s+|$)");
+                var mret = Regex.Match(stmt, @"^return(?:\s+|$)");
                 if (mret != null && !string.IsNullOrEmpty(mret.Groups[0].Value))
                 {
                     int expr_len = mret.Groups[0].Value.Length;
@@ -532,7 +534,7 @@ namespace YoutubeExplode
                 expr = _break.Item2;
                 // Rewriting "default:" as "case default:" lets a single split on "case " yield
                 // uniform "label: body" parts.
-                var switch_cases = switch_statements.Replace("default:", "case default:").Split(new string[] { "case " }, StringSplitOptions.None);
+                var switch_cases = switch_statements.Replace("default:", "case default:").Split(new string[] { "case " }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 // The switch runs in two passes. The false pass compares the discriminant with
                 // each case label, and the true pass falls back to default only if nothing
                 // matched. Once a label matches, reTestValue stays true, so later case bodies also
@@ -607,19 +609,13 @@ namespace YoutubeExplode
             {
                 var match = _mitem as Match;
                 string var = "";
-                int start_index = 0;
-                int end_index = 0;
                 if (!string.IsNullOrEmpty(match.Groups["var1"].Value))
                 {
                     var = match.Groups["var1"].Value;
-                    start_index = match.Groups["var1"].Index;
-                    end_index = start_index + match.Groups["var1"].Length;
                 }
                 else
                 {
                     var = match.Groups["var2"].Value;
-                    start_index = match.Groups["var2"].Index;
-                    end_index = start_index + match.Groups["var2"].Length;
                 }
 
                 string sign = "";
@@ -631,10 +627,10 @@ namespace YoutubeExplode
                 // The prefix form substitutes the updated value, and the postfix form substitutes
                 // the old one.
                 var substitute = local_vars[var];
-                local_vars[var] = local_vars[var]?.ToString() + (sign[0] == '+' ? "1" : "-1");
+                local_vars[var] = (int.Parse(local_vars[var].ToString()) + (sign[0] == '+' ? 1 : -1)).ToString();
                 if (!string.IsNullOrEmpty(match.Groups["pre_sign"].Value))
                     substitute = local_vars[var];
-                expr = expr.Substring(0, start_index) + substitute.ToString() + expr.Substring(end_index, expr.Length - end_index);
+                expr = expr.Substring(0, match.Index) + substitute.ToString() + expr.Substring(match.Index + match.Length);
             }
 
 
@@ -762,14 +758,7 @@ namespace YoutubeExplode
                 }
                 if (stack2.Count < 2) continue;
                 var aM = stack2.Pop();
-                var a = "";
-                foreach (var item in stack2)
-                {
-                    if (item == stack2.First())
-                        a = item;
-                    else
-                        a += opkey + item;
-                }
+                var a = string.Join(opkey, stack2.Reverse());
                 var aSmasherTuple = interpret_statement(a, var_stack, allow_recursion - 1);
                 a = aSmasherTuple.Item1.ToString();
                 var shouldTerminate = aSmasherTuple.Item2;
@@ -839,7 +828,7 @@ namespace YoutubeExplode
             {
                 var func_name = match2.Groups["func"].Value;
                 var arguments = new List<Tuple<object>>();
-                foreach (var arg in match2.Groups["args"].Value.Split(','))
+                foreach (var arg in match2.Groups["args"].Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     bool isString = int.TryParse(arg, out var number);
                     if (isString)
@@ -851,10 +840,11 @@ namespace YoutubeExplode
                         arguments.Add(new Tuple<object>(local_vars[arg]));
                     }
                 }
+                var argvals = arguments.Select(it => it.Item1.ToString()).ToArray();
                 if (local_vars.ContainsKey(func_name))
                 {
-                    var func = local_vars[func_name] as Func<object, object>;
-                    return func(arguments);
+                    var func = local_vars[func_name] as Func<string[], IDictionary<string, object>, object>;
+                    return func(argvals, null);
                 }
 
                 if (!_functions.ContainsKey(func_name))
@@ -862,7 +852,7 @@ namespace YoutubeExplode
                     _functions.Add(func_name, extract_function(func_name));
                 }
                 var _func = _functions[func_name];
-                return null;
+                return _func(argvals, null);
             }
             #endregion
             #region 例如 19 的 else 后面无语句处理 , e.g: if (Array.isArray(a)) {....}else;
@@ -1087,7 +1077,7 @@ namespace YoutubeExplode
         {
             string m = @"(?x)
                 (?<!this\.)%s\s*=\s*{\s*
-                    (?<fields>((?:[a-zA-Z$0-9]+|""[a - zA - Z$0 - 9] + ""|'[a-zA-Z$0-9]+')\s*:\s*function\s*\(.*?\)\s*{.*?}(?:,\s*)?)*)
+                    (?<fields>((?:[a-zA-Z$0-9]+|""[a-zA-Z$0-9]+""|'[a-zA-Z$0-9]+')\s*:\s*function\s*\(.*?\)\s*{.*?}(?:,\s*)?)*)
                 }\s*;
             ";
             m = m.Replace("%s", objname);
@@ -1096,7 +1086,7 @@ namespace YoutubeExplode
             // A field body may not contain '}', and parameter names may contain only lowercase
             // letters and commas, so a field with an empty parameter list is not picked up.
             MatchCollection field_matches = Regex.Matches(fields, @"(?x)
-                (?<key>(?:[a-zA-Z$0-9]+|""[a - zA - Z$0 - 9] + ""|'[a-zA-Z$0-9]+'))\s*:\s*function\s*\((?<args>[a-z,]+)\){(?<code>[^}]+)}
+                (?<key>(?:[a-zA-Z$0-9]+|""[a-zA-Z$0-9]+""|'[a-zA-Z$0-9]+'))\s*:\s*function\s*\((?<args>[a-z,]+)\){(?<code>[^}]+)}
             "); // "" 双引号 
             var obj = new Dictionary<string, object>();
             foreach (var _m in field_matches)

@@ -1,14 +1,104 @@
+using System;
+using System.Collections.Generic;
 using Xunit;
 
 namespace YoutubeExplode.Tests;
 
 public class JSInterpreterTests
 {
+    private static object Run(string argnames, string code, params string[] args) =>
+        new JSInterpreter("").build_function(argnames.Split(','), code, null)(args, null);
+
     [Fact]
     public void Extract_function_runs_a_named_function_with_its_helper_object()
     {
         var script = "var Xy={ab:function(a){a.reverse()},cd:function(a,b){a.splice(0,b)},ef:function(a,b){var c=a[0];a[0]=a[b%a.length];a[b%a.length]=c}};" +
                      "function decode(a){a=a.split(\"\");Xy.ab(a);Xy.cd(a,2);Xy.ef(a,3);return a.join(\"\")};";
         Assert.Equal("cedfba", new JSInterpreter(script).extract_function("decode")(new[] { "abcdefgh" }, null));
+    }
+
+    [Fact]
+    public void Extract_function_code_gives_parameter_names_and_body()
+    {
+        var (argnames, code) = new JSInterpreter("var x=1;function f(a,b){return a-b-1};").extract_function_code("f");
+        Assert.Equal(new[] { "a", "b" }, argnames);
+        Assert.Equal("return a-b-1", code);
+    }
+
+    [Fact]
+    public void Build_function_writes_into_the_callers_dictionary()
+    {
+        var vars = new Dictionary<string, object>();
+        new JSInterpreter("").build_function(new[] { "a" }, "b=a[1]", Tuple.Create(0, vars))(new[] { "xyz" }, null);
+        Assert.Equal("y", vars["b"]);
+    }
+
+    [Fact]
+    public void Extract_function_from_code_lifts_anonymous_functions()
+    {
+        var vars = new Dictionary<string, object>();
+        var outer = new JSInterpreter("").extract_function_from_code(new[] { "a" }, "return function(b,c){return b*c}", Tuple.Create(0, vars));
+        var lifted = (Func<string[], IDictionary<string, object>, object>)outer(new[] { "1" }, null);
+        Assert.Equal(12, lifted(new[] { "3", "4" }, null));
+
+        var called = new JSInterpreter("").extract_function_from_code(new[] { "a" }, "return function(b){return b*2}(a)", null);
+        Assert.Equal(14, called(new[] { "7" }, null));
+    }
+
+    [Fact]
+    public void Var_and_return_count_only_at_the_start_of_a_statement()
+    {
+        Assert.Equal(10, Run("a", "switch(a){case 1:return 10}", "1"));
+        Assert.Equal(5, Run("a", "switch(a){case 1:var b=a[0]\ndefault:return 5}", "1"));
+    }
+
+    [Fact]
+    public void Switch_picks_the_matching_case_or_the_default()
+    {
+        const string code = "switch(a){case 1:return 10\ncase 2:return 20\ndefault:return 30}";
+        Assert.Equal(10, Run("a", code, "1"));
+        Assert.Equal(20, Run("a", code, "2"));
+        Assert.Equal(30, Run("a", code, "9"));
+    }
+
+    [Fact]
+    public void Chains_of_one_operator_run_left_to_right()
+    {
+        Assert.Equal(5, Run("a,b", "return a-b-1", "10", "4"));
+        Assert.Equal(5, Run("a", "return a/2/2", "20"));
+        Assert.Equal(4, Run("a", "return a>>1>>1", "16"));
+    }
+
+    [Fact]
+    public void Increment_and_decrement_update_the_variable()
+    {
+        Assert.Equal("6", Run("a", "a++;return a", "5"));
+        Assert.Equal(5, Run("a", "return a++", "5"));
+        Assert.Equal(6, Run("a", "return ++a", "5"));
+        Assert.Equal(5, Run("a", "return a--", "5"));
+        Assert.Equal("4", Run("a", "a--;return a", "5"));
+    }
+
+    [Fact]
+    public void Calls_of_script_functions_return_their_result()
+    {
+        Assert.Equal(11, new JSInterpreter("function g(a){return a*2}function f(a){return g(a)+1}").extract_function("f")(new[] { "5" }, null));
+        Assert.Equal(7, new JSInterpreter("function g(){return 7}function f(a){return g()}").extract_function("f")(new[] { "1" }, null));
+    }
+
+    [Fact]
+    public void Helper_object_keys_may_be_double_quoted()
+    {
+        var script = "var Xy={\"ab\":function(a){a.reverse()},'cd':function(a,b){a.splice(0,b)}};" +
+                     "function f(a){a=a.split(\"\");Xy.ab(a);Xy.cd(a,1);return a.join(\"\")};";
+        Assert.Equal("lleh", new JSInterpreter(script).extract_function("f")(new[] { "hello" }, null));
+    }
+
+    [Fact]
+    public void Errors_are_reported()
+    {
+        Assert.ThrowsAny<Exception>(() => new JSInterpreter("function f(a){return a}").extract_function("g"));
+        Assert.StartsWith("Unsupported JS expression", Assert.Throws<Exception>(() => Run("a", "return a<1", "1")).Message);
+        Assert.Throws<KeyNotFoundException>(() => Run("a,b", "return b", "1"));
     }
 }
