@@ -1,6 +1,6 @@
 /*
- * Adds lazy LINQ-style operators over asynchronous streams: batching into arrays, appending a
- * second stream, and substituting a fallback when nothing arrives. Each method returns a local
+ * Adds lazy LINQ-style operators over asynchronous streams: appending a second stream, and
+ * substituting a fallback when nothing arrives. Each method returns a local
  * async iterator, so nothing runs until enumeration, and the enumeration token reaches the source
  * through EnumeratorCancellation.
  */
