@@ -9,12 +9,15 @@ public class JSInterpreterTests
     private static object Run(string argnames, string code, params string[] args) =>
         new JSInterpreter("").build_function(argnames.Split(','), code, null)(args, null);
 
+    private static object Call(string script, string funcname, params string[] args) =>
+        new JSInterpreter(script).extract_function(funcname)(args, null);
+
     [Fact]
     public void Extract_function_runs_a_named_function_with_its_helper_object()
     {
         var script = "var Xy={ab:function(a){a.reverse()},cd:function(a,b){a.splice(0,b)},ef:function(a,b){var c=a[0];a[0]=a[b%a.length];a[b%a.length]=c}};" +
                      "function decode(a){a=a.split(\"\");Xy.ab(a);Xy.cd(a,2);Xy.ef(a,3);return a.join(\"\")};";
-        Assert.Equal("cedfba", new JSInterpreter(script).extract_function("decode")(new[] { "abcdefgh" }, null));
+        Assert.Equal("cedfba", Call(script, "decode", "abcdefgh"));
     }
 
     [Fact]
@@ -82,8 +85,8 @@ public class JSInterpreterTests
     [Fact]
     public void Calls_of_script_functions_return_their_result()
     {
-        Assert.Equal(11, new JSInterpreter("function g(a){return a*2}function f(a){return g(a)+1}").extract_function("f")(new[] { "5" }, null));
-        Assert.Equal(7, new JSInterpreter("function g(){return 7}function f(a){return g()}").extract_function("f")(new[] { "1" }, null));
+        Assert.Equal(11, Call("function g(a){return a*2}function f(a){return g(a)+1}", "f", "5"));
+        Assert.Equal(7, Call("function g(){return 7}function f(a){return g()}", "f", "1"));
     }
 
     [Fact]
@@ -91,7 +94,7 @@ public class JSInterpreterTests
     {
         var script = "var Xy={\"ab\":function(a){a.reverse()},'cd':function(a,b){a.splice(0,b)}};" +
                      "function f(a){a=a.split(\"\");Xy.ab(a);Xy.cd(a,1);return a.join(\"\")};";
-        Assert.Equal("lleh", new JSInterpreter(script).extract_function("f")(new[] { "hello" }, null));
+        Assert.Equal("lleh", Call(script, "f", "hello"));
     }
 
     [Fact]
