@@ -605,6 +605,7 @@ namespace YoutubeExplode
                 (?<pre_sign>\+\+|--)(?<var1>[a-zA-Z_$][a-zA-Z_$0-9]*)|
                 (?<var2>[a-zA-Z_$][a-zA-Z_$0-9]*)(?<post_sign>\+\+|--)";
             var matches = Regex.Matches(expr, regexString);
+            var shift = 0; // each substitution moves the later matches
             foreach (var _mitem in matches)
             {
                 var match = _mitem as Match;
@@ -630,7 +631,8 @@ namespace YoutubeExplode
                 local_vars[var] = (int.Parse(local_vars[var].ToString()) + (sign[0] == '+' ? 1 : -1)).ToString();
                 if (!string.IsNullOrEmpty(match.Groups["pre_sign"].Value))
                     substitute = local_vars[var];
-                expr = expr.Substring(0, match.Index) + substitute.ToString() + expr.Substring(match.Index + match.Length);
+                expr = expr.Substring(0, match.Index + shift) + substitute.ToString() + expr.Substring(match.Index + shift + match.Length);
+                shift += substitute.ToString().Length - match.Length;
             }
 
 
@@ -808,8 +810,8 @@ namespace YoutubeExplode
                 }
                 else
                 {
-                    arg_str = null;
                     remaining = arg_str;
+                    arg_str = null;
                 }
                 if (!string.IsNullOrEmpty(remaining))
                 {

@@ -80,6 +80,16 @@ public class JSInterpreterTests
         Assert.Equal(6, Run("a", "return ++a", "5"));
         Assert.Equal(5, Run("a", "return a--", "5"));
         Assert.Equal("4", Run("a", "a--;return a", "5"));
+        Assert.Equal(12, Run("a,b", "return a++ + b++", "5", "7"));
+        Assert.Equal(-1, Run("a", "return a++ - a++", "5"));
+        Assert.Equal(12, Run("a", "return ++a + a", "5"));
+    }
+
+    [Fact]
+    public void Text_after_an_indexed_member_is_evaluated()
+    {
+        Assert.Equal(1, Run("a", "return a[0].length", "abc"));
+        Assert.Equal(4, Run("a", "return a[1].length+a.length", "abc"));
     }
 
     [Fact]
