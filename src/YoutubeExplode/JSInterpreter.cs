@@ -152,12 +152,11 @@ namespace YoutubeExplode
             string func_m = @"(?x)
                 (?:function\s+%s|[{;,]\s*%s\s*=\s*function|var\s+%s\s*=\s*function)\s*
                 \((?<args>[^)]*)\)\s*
-                (?<code>\{(?:(?!};)[^""]|""([^""]|\\"")*"")+\})";
+                (?<code>\{(?:[^""]|""([^""]|\\"")*"")+\})";
             func_m = func_m.Replace("%s", funcname);
             Match m = Regex.Match(code, func_m);
-            // Only the text up to the first '}' is kept, so the body must not contain an inner
-            // closing brace. If the function is not found, the empty match makes
-            // _separate_at_paren throw.
+            // The body runs to the '}' that matches its opening brace. If the function is not
+            // found, the empty match makes _separate_at_paren throw.
             var _tuple = _separate_at_paren(m.Groups["code"].Value, '}');
             string abridged_code = _tuple.Item1;
             return Tuple.Create(m.Groups["args"].Value.Split(','), abridged_code);
@@ -245,7 +244,7 @@ namespace YoutubeExplode
                 string _code = code.Replace("\n", "");
 
                 // 4.6 执行表达式
-                string[] statements = _code.Split(';');
+                string[] statements = _separate(_code, ";").Where(it => it != null).ToArray();
 
                 // var_stack belongs to the instance and is shared by every function it builds.
                 if (var_stack == null)
@@ -278,13 +277,13 @@ namespace YoutubeExplode
             // it goes below zero.
             if (allow_recursion < 0) throw new Exception("Recursion limit reached");
             var sub_statements = new Stack<string>();
-            string[] arr_stmt = stmt.Split(';');
+            string[] arr_stmt = _separate(stmt, ";").Where(it => it != null).ToArray();
             arr_stmt.ToList().ForEach(it => sub_statements.Push(it));
             stmt = sub_statements.Pop();
             var should_return = false;
 
             // 解析子 statements
-            foreach (string sub_stmt in sub_statements)
+            foreach (string sub_stmt in sub_statements.Reverse())
             {
                 var tuple = interpret_statement(sub_stmt, local_vars: local_vars, allow_recursion: allow_recursion - 1);
                 should_return = tuple.Item2;
@@ -336,7 +335,7 @@ namespace YoutubeExplode
 
             #region 多表达式支持
             #region 花括号 -- 表达式组 '{' 
-            // Only the text up to the first '}' is taken as the block.
+            // The block runs to the '}' that matches its opening brace.
             if (expr.StartsWith("{"))
             {
                 var _tuple = _separate_at_paren(expr, '}');
@@ -389,7 +388,7 @@ namespace YoutubeExplode
             #endregion
 
             #region try {} catch() {}
-            var _re_try = Regex.Match(expr, @"try\s*");
+            var _re_try = Regex.Match(expr, @"^try\b\s*");
             if (_re_try.Success)
             {
                 var buffer = "";
@@ -416,8 +415,8 @@ namespace YoutubeExplode
                 return tuple.Item1;
 
             }
-            // The text up to the first '}' is discarded, so a catch body is never executed. Only
-            // what follows it runs.
+            // The catch clause, up to the '}' that closes its body, is discarded, so a catch body
+            // is never executed. Only what follows it runs.
             _re_try = Regex.Match(expr, @"catch\s*\(");
             if (_re_try.Success)
             {
@@ -460,7 +459,7 @@ namespace YoutubeExplode
                         remaining = tuple_break.Item2;
                         var innerbreak = _separate_at_paren(remaining, '}');
                         _statements = innerbreak.Item1;
-                        expr = tuple_break.Item2;
+                        expr = innerbreak.Item2;
                         _statements = "switch(" + switch_tuple + "){" + _statements + "}";
                     }
                     else
@@ -502,10 +501,9 @@ namespace YoutubeExplode
                             break;
                         }
 
-                        if (e.Message.Contains("JS_Contine"))
-                        {
-                            continue;
-                        }
+                        // continue goes on to the update, and any other error is raised.
+                        if (!e.Message.Contains("JS_CONTINUE"))
+                            throw;
                     }
 
                     var _forReturnMaybe1 = interpret_statement(_forLastKey, var_stack, allow_recursion - 1);
@@ -569,6 +567,7 @@ namespace YoutubeExplode
                         catch (Exception e)
                         {
                             if (e.Message.Contains("JS_BREAK")) break;
+                            throw;
                         }
                     }
 
@@ -594,7 +593,7 @@ namespace YoutubeExplode
             else
                 expr = "";
 
-            foreach (string _expr in stack)
+            foreach (string _expr in stack.Reverse())
             {
                 interpret_expression(_expr, var_stack, allow_recursion);
             }
@@ -683,19 +682,22 @@ namespace YoutubeExplode
                     // a += xxx
                     var left_expr = local_vars.ContainsKey(match.Groups["out"].Value) ? local_vars[match.Groups["out"].Value].ToString() : null;
                     object _eval = null;
-                    // Only a char array or a single char is accepted as the right-hand value here.
-                    // Anything else, an int included, throws.
+                    // A char array or a char is taken as text, and so is a number. A plain "=" keeps
+                    // a list, a function or any other object as it is.
                     if (_mexpr is char[])
                         _eval = _ASSIGN_OPERATORS[_op.Key](left_expr, new string((_mexpr as char[])));
                     else if (_mexpr is char)
                         _eval = _ASSIGN_OPERATORS[_op.Key](left_expr, new string(new char[] { (char)_mexpr }));
-                    else throw new Exception("No...");
+                    else if (_op.Key == "=" && !(_mexpr is IConvertible))
+                        _eval = _mexpr;
+                    else _eval = _ASSIGN_OPERATORS[_op.Key](left_expr, _mexpr.ToString());
 
-                    // Values are stored as text, so later arithmetic re-parses them.
+                    // Text and numbers are stored as text, so later arithmetic re-parses them.
+                    var _value = _eval is IConvertible ? _eval.ToString() : _eval;
                     if (left_expr != null)
-                        local_vars[match.Groups["out"].Value] = _eval.ToString();
+                        local_vars[match.Groups["out"].Value] = _value;
                     else
-                        local_vars.Add(match.Groups["out"].Value, _eval.ToString());
+                        local_vars.Add(match.Groups["out"].Value, _value);
                     return _eval;
                 }
             }
@@ -731,13 +733,14 @@ namespace YoutubeExplode
             }
             catch (Exception _)
             {
-                // The value's text is indexed and a char is returned: with a="hello", a[1] gives
-                // 'e'.
+                // A list gives its item. Otherwise the value's text is indexed and a char is
+                // returned: with a="hello", a[1] gives 'e'.
                 var maybe_dict_get = Regex.Match(expr, @"(?<in>[a-zA-Z_$][a-zA-Z_$0-9]*)\[(?<idx>.+)\]$");
                 if (maybe_dict_get.Success)
                 {
                     var in_val = local_vars[maybe_dict_get.Groups["in"].Value];
                     var idx = interpret_expression(maybe_dict_get.Groups["idx"].Value, var_stack, allow_recursion);
+                    if (in_val is List<object> in_list) return in_list[Int32.Parse(idx.ToString())];
                     return in_val.ToString()[Int32.Parse(idx.ToString())];
                 }
             }
@@ -884,9 +887,9 @@ namespace YoutubeExplode
                     // Without a call, only "length" or a numeric index is supported, and a
                     // non-numeric member throws.
                     if (member == "length")
-                        return obj.ToString().Length; // obj 无方法，check if is indexing，点引用后的arg_str都是空字符
+                        return obj is List<object> len_list ? len_list.Count : obj.ToString().Length; // obj 无方法，check if is indexing，点引用后的arg_str都是空字符
                     else
-                        return obj.ToString()[Int32.Parse(member)];
+                        return obj is List<object> idx_list ? idx_list[Int32.Parse(member)] : obj.ToString()[Int32.Parse(member)];
                 }
                 //  0 arg is acceptable 
                 var argvals = new List<object>();
@@ -992,7 +995,9 @@ namespace YoutubeExplode
                     if (obj == null)
                         return null;
                     var obj_list = obj as List<object>;
-                    return obj_list.Last();
+                    var last = obj_list.Last();
+                    obj_list.RemoveAt(obj_list.Count - 1);
+                    return last;
                 }
                 if (member == "forEach")
                 {
@@ -1029,6 +1034,8 @@ namespace YoutubeExplode
 
                     try
                     {
+                        if (obj is string)
+                            return obj.ToString().IndexOf(indexFunc.ToString(), Int32.Parse(thisArg.ToString()), StringComparison.Ordinal);
                         var arg0 = obj as List<object>;
                         for (var idx = Int32.Parse(thisArg.ToString()); idx < arg0.Count; idx++)
                         {
@@ -1118,14 +1125,14 @@ namespace YoutubeExplode
         }
 
         /// <summary>
-        /// Splits at the first delim with no regard to nesting, and always drops the first
-        /// character of expr, so callers pass text that starts with the opening bracket. For
+        /// Splits at the delim that closes the opening bracket, and always drops the first
+        /// character of expr, so callers pass text that starts with that bracket. For
         /// example, "(a)(b)" with ')' gives ("a", "(b)"). The outer part is trimmed, and a missing
         /// delim throws.
         /// </summary>
         private Tuple<string, string> _separate_at_paren(string expr, char delim)
         {
-            var splits = expr.Split(new char[] { delim }, 2);
+            var splits = _separate(expr, delim.ToString(), 1).Where(it => it != null).ToArray();
             if (splits.Length < 2)
                 throw new Exception(string.Format("No terminating paren {0} in {1}", delim, expr));
             string inner = splits[0].Substring(1, splits[0].Length - 1);
@@ -1136,8 +1143,8 @@ namespace YoutubeExplode
         /// Yields the pieces of expr between top-level occurrences of delim, meaning those where
         /// every bracket counter is zero. For example, "a,(b,c),d" gives "a", "(b,c)" and "d". A
         /// delim of several characters is matched one character at a time through pos. A max_split
-        /// of 0 means no limit. Empty input yields null and then an empty string, and callers drop
-        /// both.
+        /// of 0 means no limit. Empty input yields null and then an empty string, and every caller
+        /// drops the null.
         /// </summary>
         IEnumerable<string> _separate(string expr, string delim = ",", int max_split = 0)
         {

@@ -49,10 +49,37 @@ public class JSInterpreterTests
     }
 
     [Fact]
-    public void Var_and_return_count_only_at_the_start_of_a_statement()
+    public void Keywords_count_only_at_the_start_of_a_statement()
     {
         Assert.Equal(10, Run("a", "switch(a){case 1:return 10}", "1"));
         Assert.Equal(5, Run("a", "switch(a){case 1:var b=a[0]\ndefault:return 5}", "1"));
+        Assert.Equal("5", Run("a", "var entry=a;return entry", "5"));
+    }
+
+    [Fact]
+    public void Blocks_loops_and_comma_pieces_run_whole_and_in_order()
+    {
+        Assert.Equal("1", Call("function f(a){{a+=1;a*=2;a-=3};return a}", "f", "1"));
+        Assert.Equal("4", Run("a", "try{a+=1;a+=2}catch(e){};return a", "1"));
+        Assert.Equal("4", Run("a", "var b=[1,2,];for(i=0;b[i];i++){a+=b[i]};return a", "1"));
+        Assert.Equal("4", Run("a", "var b=[1,2,];for(i=0;b[i];i++)switch(i){default:a+=b[i]};return a", "1"));
+        Assert.Equal("1", Run("a", "a+=1,a*=2,a-=3;return a", "1"));
+    }
+
+    [Fact]
+    public void Assignments_keep_numbers_lists_and_functions()
+    {
+        Assert.Equal("3", Run("a", "var b=3;return b", "1"));
+        Assert.Equal(2, Run("a", "var c=[1,2,3];c.pop();return c.pop()", "1"));
+        Assert.Equal(14, Call("function f(a){var g=function(b){return b*2};return g(a)}", "f", "7"));
+    }
+
+    [Fact]
+    public void Lists_are_indexed_and_measured_and_strings_searched()
+    {
+        Assert.Equal(6, Run("a", "return [5,6,7][1]", "1"));
+        Assert.Equal(5, Run("a", "return [15,6][0].length+[5,6,7].length", "1"));
+        Assert.Equal(2, Run("a,b", "return a.indexOf(b)", "hello", "l"));
     }
 
     [Fact]
@@ -113,5 +140,7 @@ public class JSInterpreterTests
         Assert.ThrowsAny<Exception>(() => new JSInterpreter("function f(a){return a}").extract_function("g"));
         Assert.StartsWith("Unsupported JS expression", Assert.Throws<Exception>(() => Run("a", "return a<1", "1")).Message);
         Assert.Throws<KeyNotFoundException>(() => Run("a,b", "return b", "1"));
+        Assert.Throws<KeyNotFoundException>(() => Run("a", "switch(a){case 1:return c;default:return 5}", "1"));
+        Assert.Throws<KeyNotFoundException>(() => Run("a", "var b=[1,2,];for(i=0;b[i];i++){a+=c};return a", "1"));
     }
 }
