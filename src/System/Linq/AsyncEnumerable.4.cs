@@ -40,7 +40,7 @@ internal static partial class AsyncEnumerable
         {
             var isEmpty = true;
 
-            await foreach (var item in source.WithCancellation(cancellationToken))
+            await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
             {
                 isEmpty = false;
                 yield return item;
