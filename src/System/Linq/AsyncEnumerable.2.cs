@@ -246,7 +246,7 @@ internal static partial class AsyncEnumerable
     public static IAsyncEnumerable<TResult> Select<T, TResult>(
         this IAsyncEnumerable<T> source,
         Func<T, int, CancellationToken, ValueTask<TResult>> selector) =>
-        new ahq<T, TResult> { source = source, selector = selector }.EnumerateAsync();
+        new SelectClosure<T, TResult> { source = source, selector = selector }.EnumerateAsync();
 
     public static IAsyncEnumerable<TResult> Select<T, TResult>(
         this IAsyncEnumerable<T> source,

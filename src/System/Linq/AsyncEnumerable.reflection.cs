@@ -11,12 +11,12 @@ namespace System.Linq
 {
     internal static partial class AsyncEnumerable
     {
-        private sealed partial class ahm<T>
+        private sealed partial class PrependClosure<T>
         {
             public T element;
             public IAsyncEnumerable<T> source;
 
-            internal async IAsyncEnumerable<T> eub([EnumeratorCancellation] CancellationToken cancellationToken = default)
+            internal async IAsyncEnumerable<T> EnumerateAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
             {
                 // This element is yielded without checking the token, so it still comes out even
                 // if cancellation was already requested.
@@ -29,11 +29,11 @@ namespace System.Linq
             }
         }
 
-        private sealed class aho<T>
+        private sealed class ReverseClosure<T>
         {
             public IAsyncEnumerable<T> source;
 
-            internal async IAsyncEnumerable<T> euq([EnumeratorCancellation] CancellationToken cancellationToken = default)
+            internal async IAsyncEnumerable<T> EnumerateAsync([EnumeratorCancellation] CancellationToken cancellationToken = default)
             {
                 // The whole source is buffered before anything is yielded, so an endless source
                 // never yields and an empty one yields nothing.
@@ -47,7 +47,7 @@ namespace System.Linq
             }
         }
 
-        private sealed partial class ahq<T, TResult>
+        private sealed partial class SelectClosure<T, TResult>
         {
             public IAsyncEnumerable<T> source;
 
