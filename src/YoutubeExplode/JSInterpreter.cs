@@ -1,4 +1,3 @@
-using AngleSharp.Text;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
