@@ -35,7 +35,7 @@ namespace YoutubeExplode
             _OPERATORS.Add("-", OperatorSub);
             _OPERATORS.Add("+", OperatorAdd);
             _OPERATORS.Add("%", OperatorMod);
-            _OPERATORS.Add("/", OperatorTrueDiv);
+            _OPERATORS.Add("/", OperatorDiv);
             _OPERATORS.Add("*", OperatorMul);
 
             _ASSIGN_OPERATORS = new Dictionary<string, Func<string, string, object>>();
@@ -47,9 +47,9 @@ namespace YoutubeExplode
             _ASSIGN_OPERATORS.Add("-=", OperatorSub);
             _ASSIGN_OPERATORS.Add("+=", OperatorAdd);
             _ASSIGN_OPERATORS.Add("%=", OperatorMod);
-            _ASSIGN_OPERATORS.Add("/=", OperatorTrueDiv);
+            _ASSIGN_OPERATORS.Add("/=", OperatorDiv);
             _ASSIGN_OPERATORS.Add("*=", OperatorMul);
-            _ASSIGN_OPERATORS.Add("=", OperatorEqual);
+            _ASSIGN_OPERATORS.Add("=", OperatorAssign);
 
             _MATCHING_PARENS = new Dictionary<char, char>();
             _MATCHING_PARENS.Add('(', ')');
@@ -112,7 +112,7 @@ namespace YoutubeExplode
         /// Integer division truncates toward zero: 7/2 gives 3 and -7/2 gives -3. A zero divisor
         /// throws DivideByZeroException.
         /// </summary>
-        object OperatorTrueDiv(string m, string n)
+        object OperatorDiv(string m, string n)
         {
             int a = int.Parse(m);
             int b = int.Parse(n);
@@ -124,7 +124,7 @@ namespace YoutubeExplode
             int b = int.Parse(n);
             return a * b;
         }
-        object OperatorEqual(string m, string n)
+        object OperatorAssign(string m, string n)
         {
             // Only the right operand is kept, and the left one is ignored.
             return n; // 应该是赋值操作
@@ -387,11 +387,11 @@ namespace YoutubeExplode
             #endregion
 
             #region try {} catch() {}
-            var _re_try = Regex.Match(expr, @"^try\b\s*");
-            if (_re_try.Success)
+            var _re_keyword = Regex.Match(expr, @"^try\b\s*");
+            if (_re_keyword.Success)
             {
                 var buffer = "";
-                var try_len = _re_try.Groups[0].Value.Length;
+                var try_len = _re_keyword.Groups[0].Value.Length;
                 if (expr[try_len] == '{')
                 {
                     var _break = _separate_at_paren(expr.Substring(try_len, expr.Length - try_len), '}');
@@ -416,8 +416,8 @@ namespace YoutubeExplode
             }
             // The catch clause, up to the '}' that closes its body, is discarded, so a catch body
             // is never executed. Only what follows it runs.
-            _re_try = Regex.Match(expr, @"catch\s*\(");
-            if (_re_try.Success)
+            _re_keyword = Regex.Match(expr, @"catch\s*\(");
+            if (_re_keyword.Success)
             {
                 var _break = _separate_at_paren(expr, '}');
                 expr = _break.Item2;
@@ -427,10 +427,10 @@ namespace YoutubeExplode
             #endregion
 
             #region for ( ; ; ; ) {} 循环支持
-            _re_try = Regex.Match(expr, @"for\s*\(");
-            if (_re_try.Success)
+            _re_keyword = Regex.Match(expr, @"for\s*\(");
+            if (_re_keyword.Success)
             {
-                int for_len = _re_try.Groups[0].Value.Length;
+                int for_len = _re_keyword.Groups[0].Value.Length;
                 // for_len - 1 keeps the '(' so that _separate_at_paren has an opening bracket to
                 // drop.
                 var _break = _separate_at_paren(expr.Substring(for_len - 1, expr.Length - (for_len - 1)), ')');
@@ -448,10 +448,10 @@ namespace YoutubeExplode
                 }
                 else
                 {
-                    _re_try = Regex.Match(remaining, @"switch\s*\(");
-                    if (_re_try.Success)
+                    _re_keyword = Regex.Match(remaining, @"switch\s*\(");
+                    if (_re_keyword.Success)
                     {
-                        for_len = _re_try.Groups[0].Value.Length;
+                        for_len = _re_keyword.Groups[0].Value.Length;
                         var tuple_break = _separate_at_paren(remaining.Substring(for_len - 1, remaining.Length - (for_len - 1)), ')');
                         // switch 括号内，可能还会有东西 eg: switch(xxx) {}
                         var switch_tuple = tuple_break.Item1;
@@ -470,19 +470,19 @@ namespace YoutubeExplode
                 }
 
                 // The header must contain at least two ';', otherwise indexing throws.
-                var _forStackKey = for_buffer.Split(';');
-                string _forfirstKey = _forStackKey[0];
-                string _forSecondKey = _forStackKey[1];
-                string _forLastKey = _forStackKey[2];
+                var _forHeader = for_buffer.Split(';');
+                string _forInit = _forHeader[0];
+                string _forCondition = _forHeader[1];
+                string _forUpdate = _forHeader[2];
 
-                var tuple = interpret_statement(_forfirstKey, var_stack, allow_recursion - 1);
+                var tuple = interpret_statement(_forInit, var_stack, allow_recursion - 1);
                 var should_abort = tuple.Item2;
                 var try_ret = tuple.Item1;
                 if (should_abort)
                     throw new Exception($"Premature return in the initialization of a for loop in '{for_buffer}'");
 
                 // The loop continues while the condition evaluates to anything other than null.
-                while (interpret_expression(_forSecondKey, var_stack, allow_recursion) != null)
+                while (interpret_expression(_forCondition, var_stack, allow_recursion) != null)
                 {
                     try
                     {
@@ -505,8 +505,8 @@ namespace YoutubeExplode
                             throw;
                     }
 
-                    var _forReturnMaybe1 = interpret_statement(_forLastKey, var_stack, allow_recursion - 1);
-                    if (_forReturnMaybe1.Item2)
+                    var _forUpdateTuple = interpret_statement(_forUpdate, var_stack, allow_recursion - 1);
+                    if (_forUpdateTuple.Item2)
                         throw new Exception($"Premature return in the initialization of a for loop in '{for_buffer}'");
 
                 }
@@ -517,10 +517,10 @@ namespace YoutubeExplode
             }
 
             #endregion
-            _re_try = Regex.Match(expr, @"switch\s*\(");
-            if (_re_try.Success)
+            _re_keyword = Regex.Match(expr, @"switch\s*\(");
+            if (_re_keyword.Success)
             {
-                int switch_len = _re_try.Groups[0].Value.Length;
+                int switch_len = _re_keyword.Groups[0].Value.Length;
                 var _break = _separate_at_paren(expr.Substring(switch_len - 1, expr.Length - (switch_len - 1)), ')');
                 var switch_buffer = _break.Item1;
                 var remaining = _break.Item2;
@@ -534,14 +534,14 @@ namespace YoutubeExplode
                 var switch_cases = switch_statements.Replace("default:", "case default:").Split(new string[] { "case " }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 // The switch runs in two passes. The false pass compares the discriminant with
                 // each case label, and the true pass falls back to default only if nothing
-                // matched. Once a label matches, reTestValue stays true, so later case bodies also
-                // run until a break. With cases 1, 2 and default and a value of 2, the bodies of 2
-                // and default run.
-                var key = new bool[] { false, true };
+                // matched. Once a label matches, the matched flag stays true, so later case bodies
+                // also run until a break. With cases 1, 2 and default and a value of 2, the bodies
+                // of 2 and default run.
+                var passes = new bool[] { false, true };
                 // 找到第一个符合 default 或者 case 成员（类似于 C# 的 case)
-                foreach (var reTest in key)
+                foreach (var isDefaultPass in passes)
                 {
-                    bool reTestValue = false;
+                    bool matched = false;
                     foreach (var switch_case in switch_cases)
                     {
                         // Splitting only at the first ':' lets a case body contain colons of its
@@ -549,12 +549,12 @@ namespace YoutubeExplode
                         var switch_case_parts = switch_case.Split(new char[] { ':' }, 2);
                         var case_str = switch_case_parts[0].Trim();
                         var stmt_case = switch_case_parts[1].Trim(); // eg:    return     "yes"  ;
-                        if (reTest) reTestValue = (reTestValue || case_str == "default");
+                        if (isDefaultPass) matched = (matched || case_str == "default");
 
-                        else if (!reTestValue)
-                            reTestValue = (case_str != "default" && switch_buffer == interpret_expression(case_str, var_stack, allow_recursion).ToString());
+                        else if (!matched)
+                            matched = (case_str != "default" && switch_buffer == interpret_expression(case_str, var_stack, allow_recursion).ToString());
 
-                        if (!reTestValue)
+                        if (!matched)
                             continue;
 
                         try
@@ -570,7 +570,7 @@ namespace YoutubeExplode
                         }
                     }
 
-                    if (reTestValue) break;
+                    if (matched) break;
                 }
                 //eg: switch(yes) { 多余的switch成员1, 多余的switch成员2 }
                 // 此时也能处理 switch 括号剩下的非场景语句
@@ -607,14 +607,14 @@ namespace YoutubeExplode
             foreach (var _mitem in matches)
             {
                 var match = _mitem as Match;
-                string var = "";
+                string var_name = "";
                 if (!string.IsNullOrEmpty(match.Groups["var1"].Value))
                 {
-                    var = match.Groups["var1"].Value;
+                    var_name = match.Groups["var1"].Value;
                 }
                 else
                 {
-                    var = match.Groups["var2"].Value;
+                    var_name = match.Groups["var2"].Value;
                 }
 
                 string sign = "";
@@ -625,10 +625,10 @@ namespace YoutubeExplode
 
                 // The prefix form substitutes the updated value, and the postfix form substitutes
                 // the old one.
-                var substitute = local_vars[var];
-                local_vars[var] = (int.Parse(local_vars[var].ToString()) + (sign[0] == '+' ? 1 : -1)).ToString();
+                var substitute = local_vars[var_name];
+                local_vars[var_name] = (int.Parse(local_vars[var_name].ToString()) + (sign[0] == '+' ? 1 : -1)).ToString();
                 if (!string.IsNullOrEmpty(match.Groups["pre_sign"].Value))
-                    substitute = local_vars[var];
+                    substitute = local_vars[var_name];
                 expr = expr.Substring(0, match.Index + shift) + substitute.ToString() + expr.Substring(match.Index + shift + match.Length);
                 shift += substitute.ToString().Length - match.Length;
             }
@@ -641,15 +641,15 @@ namespace YoutubeExplode
             {
                 var opKey = _op.Key;
                 var opValue = _op.Value;
-                var _opkey = opKey;
+                var escapedKey = opKey;
                 // Only the operator's first character is checked, and a regex metacharacter gets a
                 // backslash. For example, "+=" becomes "\+=" and "|=" becomes "\|=".
                 if (_special_chars_map.Contains(opKey[0]))
-                    _opkey = opKey.Insert(0, @"\");
+                    escapedKey = opKey.Insert(0, @"\");
                 var regexBody = @"(?x)
                 (?<out>[a-zA-Z_$][a-zA-Z_$0-9]*)(?:\[(?<index>[^\]]+?)\])?
                 \s*%s
-                (?<expr>.*)$".Replace("%s", _opkey);
+                (?<expr>.*)$".Replace("%s", escapedKey);
                 var match = Regex.Match(expr, regexBody);
 
                 if (!match.Success)
@@ -668,7 +668,7 @@ namespace YoutubeExplode
                         throw new Exception(string.Format("List indices must be integers: {0}", _index));
                     var left_expr = chars[Int32.Parse(_index.ToString())];
                     // js 替换字符 australia =>  au(s)tralia  , s's position replaced,
-                    var _eval = _ASSIGN_OPERATORS[_op.Key](left_expr.ToString(), _mexpr.ToString());
+                    var _eval = opValue(left_expr.ToString(), _mexpr.ToString());
                     chars[Int32.Parse(_index.ToString())] = _eval.ToString()[0];
                     // Stacks[0] is the same dictionary as local_vars, so the rebuilt string
                     // replaces the variable.
@@ -684,12 +684,12 @@ namespace YoutubeExplode
                     // A char array or a char is taken as text, and so is a number. A plain "=" keeps
                     // a list, a function or any other object as it is.
                     if (_mexpr is char[])
-                        _eval = _ASSIGN_OPERATORS[_op.Key](left_expr, new string((_mexpr as char[])));
+                        _eval = opValue(left_expr, new string((_mexpr as char[])));
                     else if (_mexpr is char)
-                        _eval = _ASSIGN_OPERATORS[_op.Key](left_expr, new string(new char[] { (char)_mexpr }));
+                        _eval = opValue(left_expr, new string(new char[] { (char)_mexpr }));
                     else if (_op.Key == "=" && !(_mexpr is IConvertible))
                         _eval = _mexpr;
-                    else _eval = _ASSIGN_OPERATORS[_op.Key](left_expr, _mexpr.ToString());
+                    else _eval = opValue(left_expr, _mexpr.ToString());
 
                     // Text and numbers are stored as text, so later arithmetic re-parses them.
                     var _value = _eval is IConvertible ? _eval.ToString() : _eval;
@@ -761,21 +761,21 @@ namespace YoutubeExplode
                         stack2.Push(_expr);
                 }
                 if (stack2.Count < 2) continue;
-                var aM = stack2.Pop();
-                var a = string.Join(opkey, stack2.Reverse());
-                var aSmasherTuple = interpret_statement(a, var_stack, allow_recursion - 1);
-                a = aSmasherTuple.Item1.ToString();
-                var shouldTerminate = aSmasherTuple.Item2;
+                var right = stack2.Pop();
+                var left = string.Join(opkey, stack2.Reverse());
+                var sideTuple = interpret_statement(left, var_stack, allow_recursion - 1);
+                left = sideTuple.Item1.ToString();
+                var shouldTerminate = sideTuple.Item2;
                 if (shouldTerminate) throw new Exception($"Premature left-side return of {opkey} in '{expr}'");
-                aSmasherTuple = interpret_statement(aM, var_stack, allow_recursion - 1);
-                aM = aSmasherTuple.Item1.ToString();
-                shouldTerminate = aSmasherTuple.Item2;
+                sideTuple = interpret_statement(right, var_stack, allow_recursion - 1);
+                right = sideTuple.Item1.ToString();
+                shouldTerminate = sideTuple.Item2;
                 if (shouldTerminate) throw new Exception($"Premature right-side return of {opkey} in '{expr}'");
 
                 // A left side that is not an integer counts as 0, so "abc"+2 yields 2. The right
                 // side must still parse as an integer.
-                bool try_intresult = int.TryParse(a, out var a_to_int);
-                return func(try_intresult ? a_to_int.ToString() : "0", aM);
+                bool try_intresult = int.TryParse(left, out var left_int);
+                return func(try_intresult ? left_int.ToString() : "0", right);
 
             }
             #endregion
@@ -834,8 +834,8 @@ namespace YoutubeExplode
                 var arguments = new List<Tuple<object>>();
                 foreach (var arg in match2.Groups["args"].Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    bool isString = int.TryParse(arg, out var number);
-                    if (isString)
+                    bool isNumber = int.TryParse(arg, out var number);
+                    if (isNumber)
                     {
                         arguments.Add(new Tuple<object>(number));
                     }
@@ -983,9 +983,9 @@ namespace YoutubeExplode
                     // place.
                     arrListRange.Reverse();
                     List<object> obj_list = obj as List<object>;
-                    foreach (var _byte in arrListRange)
+                    foreach (var item in arrListRange)
                     {
-                        obj_list.Insert(0, _byte);
+                        obj_list.Insert(0, item);
                     }
                     return obj;
                 }
@@ -1004,19 +1004,19 @@ namespace YoutubeExplode
                     // are not Tuple<object, object> are skipped.
                     argvals.Add(""); // 多增加一个元素以回调
                     var tuple = argvals.GetRange(0, 2);
-                    var foreachFunc = tuple[0];
+                    var callbackArg = tuple[0];
                     var thisArg = tuple[1];
-                    var listTupleType = obj as List<object>;
+                    var forEachList = obj as List<object>;
                     var forEachRetlist = new List<object>();
-                    var _this = (foreachFunc as Func<Tuple<object, object, object>, object, object>);
-                    foreach (var itemEvery in listTupleType)
+                    var callbackFunc = (callbackArg as Func<Tuple<object, object, object>, object, object>);
+                    foreach (var itemEvery in forEachList)
                     {
                         if (itemEvery is Tuple<object, object>)
                         {
                             // 内容，索引，整个数组 三变量。。
                             object arg1 = (itemEvery as Tuple<object, object>).Item1;
                             object arg2 = (itemEvery as Tuple<object, object>).Item2;
-                            object arg3 = _this.Invoke(new Tuple<object, object, object>(arg2, arg1, obj), thisArg);
+                            object arg3 = callbackFunc.Invoke(new Tuple<object, object, object>(arg2, arg1, obj), thisArg);
                             forEachRetlist.Add(arg3);
                         }
                     }
@@ -1027,19 +1027,19 @@ namespace YoutubeExplode
                     //   return a.indexOf(a, 0);   return a.indexOf("H", 0);
                     argvals.Add("0"); // 多增加一个元素以回调
                     var tuple = argvals.GetRange(0, 2);
-                    var indexFunc = tuple[0];
-                    var thisArg = tuple[1];
+                    var searchValue = tuple[0];
+                    var fromIndex = tuple[1];
 
 
                     try
                     {
                         if (obj is string)
-                            return obj.ToString().IndexOf(indexFunc.ToString(), Int32.Parse(thisArg.ToString()), StringComparison.Ordinal);
-                        var arg0 = obj as List<object>;
-                        for (var idx = Int32.Parse(thisArg.ToString()); idx < arg0.Count; idx++)
+                            return obj.ToString().IndexOf(searchValue.ToString(), Int32.Parse(fromIndex.ToString()), StringComparison.Ordinal);
+                        var list = obj as List<object>;
+                        for (var idx = Int32.Parse(fromIndex.ToString()); idx < list.Count; idx++)
                         {
-                            var _str = arg0[idx].ToString();
-                            if (_str.Contains(indexFunc.ToString()))
+                            var _str = list[idx].ToString();
+                            if (_str.Contains(searchValue.ToString()))
                                 return idx;
                         }
                         throw new Exception("Not found.");
