@@ -127,7 +127,7 @@ namespace YoutubeExplode
         object OperatorAssign(string m, string n)
         {
             // Only the right operand is kept, and the left one is ignored.
-            return n; // 应该是赋值操作
+            return n;
         }
 
         /// <summary>
@@ -201,13 +201,10 @@ namespace YoutubeExplode
         public Func<string[], IDictionary<string, object>, object> build_function(string[] argnames, string code, Tuple<int, Dictionary<string, object>> global_stack_tuple)
         {
             // 取 var_stack 上一级堆栈（主级堆栈）局部变量
-            Stack<Dictionary<string, object>> stacks = new Stack<Dictionary<string, object>>();
             // The caller's dictionary is used itself, so writes reach it. Otherwise a new
             // dictionary is created once and shared by every call of the returned function, so
             // values left from an earlier call remain.
-            if (global_stack_tuple != null)
-                stacks.Push(global_stack_tuple.Item2);
-            var local_vars = stacks.Any() ? stacks.Pop() : new Dictionary<string, object>();
+            var local_vars = global_stack_tuple?.Item2 ?? new Dictionary<string, object>();
             Func<string[], IDictionary<string, object>, object> resf = (args, kwargs) =>
             {
                 // Extra arguments are dropped, and parameters without an argument stay unbound.
@@ -242,7 +239,7 @@ namespace YoutubeExplode
                 // Newlines are removed so that a statement split across lines is read as one.
                 string _code = code.Replace("\n", "");
 
-                // 4.6 执行表达式
+                // 执行表达式
                 string[] statements = _separate(_code, ";").Where(it => it != null).ToArray();
 
                 // var_stack belongs to the instance and is shared by every function it builds.
@@ -477,7 +474,6 @@ namespace YoutubeExplode
 
                 var tuple = interpret_statement(_forInit, var_stack, allow_recursion - 1);
                 var should_abort = tuple.Item2;
-                var try_ret = tuple.Item1;
                 if (should_abort)
                     throw new Exception($"Premature return in the initialization of a for loop in '{for_buffer}'");
 
@@ -684,7 +680,7 @@ namespace YoutubeExplode
                     // A char array or a char is taken as text, and so is a number. A plain "=" keeps
                     // a list, a function or any other object as it is.
                     if (_mexpr is char[])
-                        _eval = opValue(left_expr, new string((_mexpr as char[])));
+                        _eval = opValue(left_expr, new string(_mexpr as char[]));
                     else if (_mexpr is char)
                         _eval = opValue(left_expr, new string(new char[] { (char)_mexpr }));
                     else if (_op.Key == "=" && !(_mexpr is IConvertible))
@@ -730,7 +726,7 @@ namespace YoutubeExplode
                 Dictionary<string, object> array = JsonConvert.DeserializeObject<Dictionary<string, object>>(expr);
                 return array ?? new Dictionary<string, object>{};
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 // A list gives its item. Otherwise the value's text is indexed and a char is
                 // returned: with a="hello", a[1] gives 'e'.
@@ -1044,7 +1040,7 @@ namespace YoutubeExplode
                         }
                         throw new Exception("Not found.");
                     }
-                    catch (Exception _)
+                    catch (Exception)
                     {
                         return -1;
                     }
@@ -1119,7 +1115,7 @@ namespace YoutubeExplode
             if (string.IsNullOrEmpty(s) || s.Length < 2) return s;
             var _arr = new char[]{'"' , '\'' };
             foreach (var item in _arr)
-                if (s[0] == item && s[s.Length - 1] == item) return s.Substring(1, s.Length - 1 - 1);
+                if (s[0] == item && s[s.Length - 1] == item) return s.Substring(1, s.Length - 2);
             return s;
         }
 
