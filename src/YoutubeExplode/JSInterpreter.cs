@@ -240,7 +240,7 @@ namespace YoutubeExplode
                 string _code = code.Replace("\n", "");
 
                 // 执行表达式
-                string[] statements = _separate(_code, ";").Where(it => it != null).ToArray();
+                string[] statements = _separate(_code, ";").ToArray();
 
                 // var_stack belongs to the instance and is shared by every function it builds.
                 if (var_stack == null)
@@ -273,7 +273,7 @@ namespace YoutubeExplode
             // it goes below zero.
             if (allow_recursion < 0) throw new Exception("Recursion limit reached");
             var sub_statements = new Stack<string>();
-            string[] arr_stmt = _separate(stmt, ";").Where(it => it != null).ToArray();
+            string[] arr_stmt = _separate(stmt, ";").ToArray();
             arr_stmt.ToList().ForEach(it => sub_statements.Push(it));
             stmt = sub_statements.Pop();
             var should_return = false;
@@ -1127,7 +1127,7 @@ namespace YoutubeExplode
         /// </summary>
         private Tuple<string, string> _separate_at_paren(string expr, char delim)
         {
-            var splits = _separate(expr, delim.ToString(), 1).Where(it => it != null).ToArray();
+            var splits = _separate(expr, delim.ToString(), 1).ToArray();
             if (splits.Length < 2)
                 throw new Exception(string.Format("No terminating paren {0} in {1}", delim, expr));
             string inner = splits[0].Substring(1, splits[0].Length - 1);
@@ -1138,13 +1138,10 @@ namespace YoutubeExplode
         /// Yields the pieces of expr between top-level occurrences of delim, meaning those where
         /// every bracket counter is zero. For example, "a,(b,c),d" gives "a", "(b,c)" and "d". A
         /// delim of several characters is matched one character at a time through pos. A max_split
-        /// of 0 means no limit. Empty input yields null and then an empty string, and every caller
-        /// drops the null.
+        /// of 0 means no limit. Empty input yields one empty string.
         /// </summary>
         IEnumerable<string> _separate(string expr, string delim = ",", int max_split = 0)
         {
-            if (string.IsNullOrEmpty(expr)) yield return null;
-
             var counters = new Dictionary<char, int>();
             foreach (KeyValuePair<char, char> dicItem in _MATCHING_PARENS)
             {
